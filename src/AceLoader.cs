@@ -277,7 +277,7 @@ namespace AceLoader
                     // are skipped.
                     while ((s = srr.ReadLine()) != null)
                     {
-                        if (s.Length == 0)
+                        if (s.Trim().Length == 0)
                             continue;
 
                         s2 = s.Trim();
