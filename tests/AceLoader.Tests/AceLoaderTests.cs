@@ -47,8 +47,7 @@ public class AceLoaderTests : IDisposable
 
     void Start(string acadeRx, params string[] files)
     {
-        if (acadeRx != null)
-            File.WriteAllText(Path.Combine(dir, "acade.rx"), acadeRx);
+        File.WriteAllText(Path.Combine(dir, "acade.rx"), acadeRx);
         foreach (string file in files)
             File.WriteAllText(Path.Combine(dir, file), "");
         Host.Start(AddIn, new[] { dir, "a.dwg", "b.dwg" });
