@@ -134,11 +134,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public class Application
     {
-        public static bool ConnectEnabled { get; set; } = true;
-
         public static bool IsConnectEnabled()
         {
-            return ConnectEnabled;
+            return true;
         }
 
         public static void InvokeHelp(string helpFile, string topic)
@@ -256,11 +254,9 @@ namespace Autodesk.AutoCAD.Internal
             return instance;
         }
 
-        public bool Operational { get; set; } = true;
-
         public bool IsOperational()
         {
-            return Operational;
+            return true;
         }
 
         public void WaypointReachedWithNoState(string name)
