@@ -93,15 +93,17 @@ namespace AceLoader
 
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(processpath);
                 psi.UseShellExecute = false;
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
-                p.StartInfo = psi;
-                p.Start();
-                // Startup blocks until the test process exits. Only exit code 0 sets the flag;
-                // other codes leave it unchanged.
-                p.WaitForExit();
-                int iResult = p.ExitCode;
-                if (iResult == 0)
-                    bIsAbleToConnect = true;
+                using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                {
+                    p.StartInfo = psi;
+                    p.Start();
+                    // Startup blocks until the test process exits. Only exit code 0 sets the flag;
+                    // other codes leave it unchanged.
+                    p.WaitForExit();
+                    int iResult = p.ExitCode;
+                    if (iResult == 0)
+                        bIsAbleToConnect = true;
+                }
 
                 return bIsAbleToConnect;
             }
@@ -228,7 +230,8 @@ namespace AceLoader
 
         bool LoadWDARXModules()
         {
-            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            // With no document open there is no editor, so the messages below are skipped.
+            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
 
             try
             {
@@ -254,7 +257,7 @@ namespace AceLoader
                         }
                         catch
                         {
-                            ed.WriteMessage(AceLoaderRes.IDS_MODFILE_ERR + "\n");
+                            ed?.WriteMessage(AceLoaderRes.IDS_MODFILE_ERR + "\n");
                             bAcade = false;
                             return false;
                         }
@@ -266,7 +269,7 @@ namespace AceLoader
                 using (System.IO.FileStream fsOpen = new System.IO.FileStream(acadrxpath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
 
-                    ed.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAPP +"\n");
+                    ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAPP +"\n");
                     System.IO.StreamReader srr = new System.IO.StreamReader(fsOpen);
                     
                     string s = string.Empty;
@@ -284,14 +287,14 @@ namespace AceLoader
                         if (s2[0] == ';' || s2[0] == '\0')
                             continue;
 
-                        if (s2[0] == '/' && s2[1] == '/')
+                        if (s2[0] == '/' && s2.Length > 1 && s2[1] == '/')
                             continue; // rem
 
                         short i = 0;
                         // Skips a leading '?' and any whitespace after it; i ends at the start of
                         // the file name. For example, "? foo.arx" gives i = 2 and "foo.arx" gives
                         // i = 0.
-                        for (; (s2[i] == '?' || (i > 0 && char.IsWhiteSpace(s2[i]))); i++);
+                        for (; i < s2.Length && (s2[i] == '?' || (i > 0 && char.IsWhiteSpace(s2[i]))); i++);
 
                         // A line is required only when it has no '?' prefix. Optional lines that
                         // fail are skipped without a message.
@@ -404,12 +407,12 @@ namespace AceLoader
 
                 if (unloadedList.Count > 0)
                 {
-                    ed.WriteMessage(AceLoaderRes.IDS_ARXLOAD_ULM + "\n");
+                    ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_ULM + "\n");
                     foreach (string module in unloadedList)
-                        ed.WriteMessage(module + "\n");
+                        ed?.WriteMessage(module + "\n");
                 }
                                 
-                ed.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAC + "\n");
+                ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAC + "\n");
                     
                
                 // Returns true even when some required modules did not load. It returns false only
@@ -418,8 +421,8 @@ namespace AceLoader
             }
             catch
             {
-                ed.WriteMessage(AceLoaderRes.IDS_ARXLOAD_UOA + "\n");
-                ed.WriteMessage(AceLoaderRes.IDS_ARXLOAD_AENTLOADED + "\n");
+                ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_UOA + "\n");
+                ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_AENTLOADED + "\n");
                 return false;
             }
         }

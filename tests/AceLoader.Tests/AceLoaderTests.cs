@@ -80,6 +80,17 @@ public class AceLoaderTests : IDisposable
     }
 
     [Fact]
+    public void StartupWithNoDocumentLoadsTheModuleList()
+    {
+        File.WriteAllText(Path.Combine(dir, "acade.rx"), "a.arx\n");
+        File.WriteAllText(Path.Combine(dir, "a.arx"), "");
+        HostApplicationServices.Current.SearchPath.Add(dir);
+        Autodesk.AutoCAD.Runtime.ExtensionLoader.Load(AddIn);
+
+        Assert.Contains("module loaded: " + Path.Combine(dir, "a.arx"), Output);
+    }
+
+    [Fact]
     public void StartupRebrandsTheHost()
     {
         var toolBar = (ToolBarControl)ComponentManager.InfoCenterToolBar;
