@@ -49,10 +49,10 @@ namespace AceLoader
             // only if its InprocServer32 DLL and the 1033\ACEWSTR.DLL beside it both exist.
             if (CLSIDFromProgID("Microsoft.ACE.OLEDB.12.0", out clsid) == 0)
             {
-                using (var progIdkey = Microsoft.Win32.Registry.ClassesRoot)
+                using (var classesRoot = Microsoft.Win32.Registry.ClassesRoot)
                 {
                     var key = @"CLSID\" + clsid.ToString("B") + @"\InprocServer32";
-                    using (var handlerCLSIDKey = progIdkey.OpenSubKey(key))
+                    using (var handlerCLSIDKey = classesRoot.OpenSubKey(key))
                         if (handlerCLSIDKey != null)
                         {
                             var regpath = handlerCLSIDKey.GetValue(null) as string;
@@ -85,11 +85,11 @@ namespace AceLoader
                     return bIsAbleToConnect;
                 }
 
-                string earlyAcadExeFullPath = DBApp.Current.FindFile("acad.exe", null, FindFileHint.Default);
-                string currentWDPath = System.IO.Path.GetDirectoryName(earlyAcadExeFullPath);
+                string acadExeFullPath = DBApp.Current.FindFile("acad.exe", null, FindFileHint.Default);
+                string acadExeDir = System.IO.Path.GetDirectoryName(acadExeFullPath);
                 // The test program sits in an "acade" folder beside acad.exe, for example
                 // <dir>\acade\AceDriverTest.exe.
-                string processpath = System.IO.Path.Combine(currentWDPath, "acade", DRIVERTESTFILE);
+                string processpath = System.IO.Path.Combine(acadExeDir, "acade", DRIVERTESTFILE);
 
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(processpath);
                 psi.UseShellExecute = false;
@@ -124,10 +124,10 @@ namespace AceLoader
             {
                 // The temporary database is opened only if it was created. Errors are ignored so
                 // startup goes on.
-                if (util.CreateDB(DumpedMDBFile, 1) )
+                if (util.CreateDB(DummyLoadMDBFile, 1) )
                 {
                    
-                    util.OpenDB(DumpedMDBFile);
+                    util.OpenDB(DummyLoadMDBFile);
                 }
             }
             catch
@@ -143,9 +143,9 @@ namespace AceLoader
                 // The database is closed before its file is deleted. Failures are ignored so
                 // shutdown continues.
                 util.CloseDB();
-                if (System.IO.File.Exists(DumpedMDBFile))
+                if (System.IO.File.Exists(DummyLoadMDBFile))
                 {
-                    System.IO.File.Delete(DumpedMDBFile);
+                    System.IO.File.Delete(DummyLoadMDBFile);
                 }
             }
             catch
@@ -270,31 +270,31 @@ namespace AceLoader
                 {
 
                     ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAPP +"\n");
-                    System.IO.StreamReader srr = new System.IO.StreamReader(fsOpen);
+                    System.IO.StreamReader reader = new System.IO.StreamReader(fsOpen);
                     
-                    string s = string.Empty;
-                    string s2 = string.Empty;
+                    string line = string.Empty;
+                    string trimmedLine = string.Empty;
                    
 
                     // Each line names one module. Blank lines and lines starting with ';' or "//"
                     // are skipped.
-                    while ((s = srr.ReadLine()) != null)
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        if (s.Trim().Length == 0)
+                        if (line.Trim().Length == 0)
                             continue;
 
-                        s2 = s.Trim();
-                        if (s2[0] == ';' || s2[0] == '\0')
+                        trimmedLine = line.Trim();
+                        if (trimmedLine[0] == ';' || trimmedLine[0] == '\0')
                             continue;
 
-                        if (s2[0] == '/' && s2.Length > 1 && s2[1] == '/')
+                        if (trimmedLine[0] == '/' && trimmedLine.Length > 1 && trimmedLine[1] == '/')
                             continue; // rem
 
                         short i = 0;
                         // Skips a leading '?' and any whitespace after it; i ends at the start of
                         // the file name. For example, "? foo.arx" gives i = 2 and "foo.arx" gives
                         // i = 0.
-                        for (; i < s2.Length && (s2[i] == '?' || (i > 0 && char.IsWhiteSpace(s2[i]))); i++);
+                        for (; i < trimmedLine.Length && (trimmedLine[i] == '?' || (i > 0 && char.IsWhiteSpace(trimmedLine[i]))); i++);
 
                         // A line is required only when it has no '?' prefix. Optional lines that
                         // fail are skipped without a message.
@@ -304,12 +304,12 @@ namespace AceLoader
                         {
                             if (i > 0)
                             {
-                                var searchPath = s2.Substring(i);
+                                var searchPath = trimmedLine.Substring(i);
                                 path = DBApp.Current.FindFile(searchPath, null, FindFileHint.Default);
                             }
                             else
                             {
-                                path = DBApp.Current.FindFile(s2, null, FindFileHint.Default);
+                                path = DBApp.Current.FindFile(trimmedLine, null, FindFileHint.Default);
                             }
                         }
                         catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -317,11 +317,11 @@ namespace AceLoader
                             // A required name that cannot be found is reported as written in the
                             // file. Later failures report the resolved path instead.
                             if (bRequired)
-                                unloadedList.Add(s2);
+                                unloadedList.Add(trimmedLine);
                             continue;
                         }
 
-                        string swapped = s2.ToLower();
+                        string vaacModulePath = trimmedLine.ToLower();
                         string ext = System.IO.Path.GetExtension(path).TrimStart(new char[] { '.' });
                         // The extension test is case-sensitive, so only lower-case arx, crx and
                         // dll are loaded. Any other extension ends in the else branch.
@@ -334,19 +334,19 @@ namespace AceLoader
                             {
                                 try
                                 {
-                                    swapped = DBApp.Current.FindFile("vaac_addin.arx", null, FindFileHint.ArxApplication);
-                                    if (swapped == null || swapped == string.Empty)
+                                    vaacModulePath = DBApp.Current.FindFile("vaac_addin.arx", null, FindFileHint.ArxApplication);
+                                    if (vaacModulePath == null || vaacModulePath == string.Empty)
                                         continue;
 
-                                    swapped = DBApp.Current.FindFile("vaac_service.arx", null, FindFileHint.ArxApplication);
-                                    if (swapped == null || swapped == string.Empty)
+                                    vaacModulePath = DBApp.Current.FindFile("vaac_service.arx", null, FindFileHint.ArxApplication);
+                                    if (vaacModulePath == null || vaacModulePath == string.Empty)
                                         continue;
 
-                                    swapped = DBApp.Current.FindFile("VaAc_startupUI.arx", null, FindFileHint.ArxApplication);
-                                    if (swapped == null || swapped == string.Empty)
+                                    vaacModulePath = DBApp.Current.FindFile("VaAc_startupUI.arx", null, FindFileHint.ArxApplication);
+                                    if (vaacModulePath == null || vaacModulePath == string.Empty)
                                         continue;
-                                    swapped = DBApp.Current.FindFile("VaAc_Verticals.arx", null, FindFileHint.ArxApplication);
-                                    if (swapped == null || swapped == string.Empty)
+                                    vaacModulePath = DBApp.Current.FindFile("VaAc_Verticals.arx", null, FindFileHint.ArxApplication);
+                                    if (vaacModulePath == null || vaacModulePath == string.Empty)
                                         continue;
                                 }
                                 catch (Autodesk.AutoCAD.Runtime.Exception){
@@ -396,7 +396,7 @@ namespace AceLoader
                         else
                         {
                             if (bRequired)
-                                unloadedList.Add(s2);
+                                unloadedList.Add(trimmedLine);
                         }
 
                             
@@ -449,7 +449,7 @@ namespace AceLoader
         /// Every call yields the same dummyload.mdb in the temp folder, so create, open and delete
         /// all act on one file.
         /// </summary>
-        string DumpedMDBFile
+        string DummyLoadMDBFile
         {
             get
             {
