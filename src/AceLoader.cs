@@ -100,8 +100,7 @@ namespace AceLoader
                     // Startup blocks until the test process exits. Only exit code 0 sets the flag;
                     // other codes leave it unchanged.
                     p.WaitForExit();
-                    int iResult = p.ExitCode;
-                    if (iResult == 0)
+                    if (p.ExitCode == 0)
                         bIsAbleToConnect = true;
                 }
 
@@ -235,9 +234,8 @@ namespace AceLoader
 
             try
             {
-                string acaderx = string.Empty;
+                string acaderx = "acade.rx";
                 string acadrxpath = string.Empty;
-                acaderx = "acade.rx";
                 try
                 {
                     // acade.rx is looked up on the search path first, then under ..\Acade\.
@@ -272,8 +270,8 @@ namespace AceLoader
                     ed?.WriteMessage(AceLoaderRes.IDS_ARXLOAD_LAPP +"\n");
                     System.IO.StreamReader reader = new System.IO.StreamReader(fsOpen);
                     
-                    string line = string.Empty;
-                    string trimmedLine = string.Empty;
+                    string line;
+                    string trimmedLine;
                    
 
                     // Each line names one module. Blank lines and lines starting with ';' or "//"
@@ -304,8 +302,7 @@ namespace AceLoader
                         {
                             if (i > 0)
                             {
-                                var searchPath = trimmedLine.Substring(i);
-                                path = DBApp.Current.FindFile(searchPath, null, FindFileHint.Default);
+                                path = DBApp.Current.FindFile(trimmedLine.Substring(i), null, FindFileHint.Default);
                             }
                             else
                             {
@@ -321,8 +318,8 @@ namespace AceLoader
                             continue;
                         }
 
-                        string vaacModulePath = trimmedLine.ToLower();
-                        string ext = System.IO.Path.GetExtension(path).TrimStart(new char[] { '.' });
+                        string vaacModulePath;
+                        string ext = System.IO.Path.GetExtension(path).TrimStart('.');
                         // The extension test is case-sensitive, so only lower-case arx, crx and
                         // dll are loaded. Any other extension ends in the else branch.
                         if (ext == "arx" || ext == "crx")
@@ -453,10 +450,7 @@ namespace AceLoader
         {
             get
             {
-                var tempPath = System.IO.Path.GetTempPath();
-
-                string tempFile = System.IO.Path.Combine(new[] { tempPath, "dummyload.mdb" });
-                return tempFile;
+                return System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dummyload.mdb");
             }
         }
 

@@ -26,8 +26,7 @@ namespace AceLoader
             Autodesk.Windows.TaskDialog.DefaultWindowIcon = aceTDlgIcon;
 
             //change the main window title
-            Win.Window mainWin = Application.MainWindow;
-            mainWin.Text = AceLoaderRes.IDS_APPL_AE;
+            Application.MainWindow.Text = AceLoaderRes.IDS_APPL_AE;
             
             UpdateHelpButton();
         }
